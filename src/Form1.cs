@@ -108,6 +108,8 @@ namespace FenbeRel
 				{
 					components.Dispose();
 				}
+				// Mono의 NotifyIcon은 components에 들어가지 않으므로 따로 정리함(종료 후 트레이 아이콘 정리 오류 방지).
+				notifyIcon1.Dispose();
 			}
 			base.Dispose( disposing );
 		}
@@ -684,7 +686,8 @@ namespace FenbeRel
 				if( hModule == IntPtr.Zero)
 				{
 					Trace.WriteLine("WebFileDownloader.dll을 로드하지 못했습니다.");
-					Application.Exit();
+					// Load 도중에 폼을 닫지 않도록 창이 뜬 뒤에 종료
+					this.BeginInvoke(new MethodInvoker(Application.Exit));
 					return;
 				}
 				
@@ -703,7 +706,7 @@ namespace FenbeRel
 			else 
 			{
 				// 다운로드 매니저가 이미 실행중이면 프로그램 종료
-				Application.Exit();
+				this.BeginInvoke(new MethodInvoker(Application.Exit));
 			}
 		}
 
