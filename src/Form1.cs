@@ -391,8 +391,8 @@ namespace FenbeRel
 			this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 12F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(512, 266);
-			this.Controls.Add(this.panel2);
 			this.Controls.Add(this.panel1);
+			this.Controls.Add(this.panel2);
 			this.Controls.Add(this.menuStrip1);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.MainMenuStrip = this.menuStrip1;
@@ -655,6 +655,9 @@ namespace FenbeRel
 
 		private void Form1_Load(object sender, System.EventArgs e)
 		{
+			// 창 핸들이 다시 만들어지면서 Load가 다시 발생해도 한 번만 실행되도록 함.
+			this.Load -= new System.EventHandler(this.Form1_Load);
+
 			// 동영상 파일 다운로드 쓰레드 역할을 하는 간단한 함수 호출하게 함.
 			downloadThreadStart = new ThreadStart(DoDownload);
 			

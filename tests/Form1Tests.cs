@@ -260,6 +260,31 @@ public class Form1Tests
 		Assert.AreEqual(new bool[] { false, false, false, false }, OpenMenu(-1));
 	}
 
+	private bool Visible()
+	{
+		return OnWindow(delegate { return Toolbar.Window.Visible; });
+	}
+
+	[Test]
+	public void ShowTogglesWindowAndCloseHidesIt()
+	{
+		SaveList("a.bin", "missing");
+		Start();
+		// 창 관리자가 창 상태를 바꿀 시간을 사용자처럼 둔다.
+		Thread.Sleep(1000);
+		Toolbar.Send("show");
+		Assert.IsFalse(Visible());
+		Thread.Sleep(1000);
+		Toolbar.Send("show");
+		Assert.IsTrue(Visible());
+		// 진행 표시 영역(panel2)이 목록(panel1) 아래에 보인다.
+		Assert.IsTrue(OnWindow(delegate { return Get<Panel>("panel1").Bottom <= Get<Panel>("panel2").Top; }));
+		OnWindow(delegate { Toolbar.Window.Close(); return 0; });
+		Assert.IsFalse(Visible());
+		WaitFor("취소");
+		Assert.IsTrue(program.IsAlive);
+	}
+
 	// 종료 확인 창에 답한다.
 	private void Answer(DialogResult answer)
 	{
