@@ -967,16 +967,9 @@ namespace FenbeRel
 		// 취소된 다운로드 재시작(상태가 대기였던 경우는 재시작이 아닌 다운로드 시작)
 		private void tsmiResumeDownload_Click(object sender, System.EventArgs e)
 		{
-			// 상태가 취소되었던 경우 대기로 변경
+			// 상태가 취소되었던 경우 대기로 변경(대기 항목은 다른 파일을 다운로드하지 않을 때 타이머가 시작함)
 			if(this.gvDownloadList.CurrentRow.Cells[1].Value.Equals("취소"))
 				this.gvDownloadList.CurrentRow.Cells[1].Value = "대기";
-
-			// 다른 파일을 다운로드하지 않는 중이라면 다운로드 재시작(또는 시작)
-			if(!_downloading)
-			{
-				downloadThread = new Thread(downloadThreadStart);
-				downloadThread.Start();
-			}
 		}
 	}
 }

@@ -239,6 +239,20 @@ public class Form1Tests
 	}
 
 	[Test]
+	public void ResumeDownloadsCancelledFile()
+	{
+		Start();
+		Toolbar.Send(FileName("a.bin") + "|" + url + "slow");
+		WaitFor("다운로드중");
+		Choose(0, "tsmiCancelDownload");
+		// 사용자처럼 타이머가 한 번 돈 뒤에 재시작
+		Thread.Sleep(1000);
+		Choose(0, "tsmiResumeDownload");
+		WaitFor("완료");
+		Assert.AreEqual(served, File.ReadAllBytes(FileName("a.bin")));
+	}
+
+	[Test]
 	public void RemoveDeletesFinishedCancelledAndWaitingRows()
 	{
 		FourRows();
