@@ -23,12 +23,18 @@ public class Toolbar
 	// 다운로드 매니저 창
 	public static Form1 Window;
 
+	// 표준 입력은 배경 스레드에서 읽어서, 다운로드 매니저가 끝나면 툴바도 끝난다.
 	public static void Main()
 	{
 		Thread program = Start();
-		string line;
-		while(program.IsAlive && (line = Console.ReadLine()) != null)
-			Send(line);
+		Thread input = new Thread(delegate()
+		{
+			string line;
+			while((line = Console.ReadLine()) != null)
+				Send(line);
+		});
+		input.IsBackground = true;
+		input.Start();
 		program.Join();
 	}
 
