@@ -69,6 +69,7 @@ namespace FenbeRel
 		private GetProgress getProgress;
 		private Thread downloadThread;
 		private ThreadStart downloadThreadStart;
+		private Mutex mutex;
 
 		public Form1()
 		{
@@ -521,8 +522,9 @@ namespace FenbeRel
 
 			switch(reason)
 			{
+				case CloseReason.WindowsShutDown :
 				case CloseReason.ApplicationExitCall :
-					// 프로그램 업데이트로 인해서 다운로드매니저를 강제 종료하는 경우
+					// 윈도우 종료(로그오프)나 프로그램 업데이트로 인해서 다운로드매니저를 강제 종료하는 경우
 					if(downloadThread.IsAlive)
 					{
 						// 다운로드 중지
@@ -664,7 +666,8 @@ namespace FenbeRel
 			downloadThread = new Thread(downloadThreadStart);
 
 			bool createdNew;
-			Mutex mutex = new Mutex(true, "FenbeRel", out createdNew);
+			// 폼이 살아 있는 동안 뮤텍스가 수거되지 않도록 필드에 둠.
+			mutex = new Mutex(true, "FenbeRel", out createdNew);
 
 			if(createdNew)
 			{
@@ -744,7 +747,8 @@ namespace FenbeRel
 							break;
 						}
 
-						if(this.gvDownloadList.Rows[i].Cells[1].Value.ToString().Equals("대기"))
+						// 오류가 난 다운로드중 항목을 먼저 취소로 바꾼 뒤에 대기 항목을 시작함
+						if(!_downloadError && this.gvDownloadList.Rows[i].Cells[1].Value.ToString().Equals("대기"))
 						{
 							_fileName = this.gvDownloadList.Rows[i].Cells[0].Value.ToString();
 							_fileUrl = this.gvDownloadList.Rows[i].Cells[2].Value.ToString();

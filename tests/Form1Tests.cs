@@ -23,7 +23,7 @@ public class Form1Tests
 	public void StartServer()
 	{
 		new Random(1).NextBytes(served);
-		int port = new Random().Next(20000, 60000);
+		int port = new Random().Next(20000, 32000);
 		server = new HttpListener();
 		server.Prefixes.Add("http://127.0.0.1:" + port + "/");
 		server.Start();
@@ -75,9 +75,6 @@ public class Form1Tests
 	[SetUp]
 	public void MakeFolders()
 	{
-		// 앞 시험의 Form1이 만든 "FenbeRel" 뮤텍스를 정리한다.
-		GC.Collect();
-		GC.WaitForPendingFinalizers();
 		folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		Directory.CreateDirectory(folder);
 		Directory.CreateDirectory(Path.GetDirectoryName(SavedList()));
@@ -90,7 +87,11 @@ public class Form1Tests
 		if(program != null && program.IsAlive)
 			OnWindow(delegate { Application.Exit(); return 0; });
 		if(program != null)
+		{
 			Assert.IsTrue(program.Join(20000), "프로그램이 끝나지 않음");
+			// 매니저는 프로세스가 끝날 때까지 뮤텍스를 쥐므로, 같은 프로세스의 다음 시험을 위해 닫는다.
+			Get<Mutex>("mutex").Close();
+		}
 		program = null;
 	}
 
@@ -188,6 +189,12 @@ public class Form1Tests
 		WaitFor("완료", "완료");
 		Assert.AreEqual(served, File.ReadAllBytes(FileName("a.bin")));
 		Assert.AreEqual(served, File.ReadAllBytes(FileName("b.bin")));
+		// 쓰레기 수거 뒤에도 "FenbeRel" 뮤텍스가 남아 있어야 두 번째 매니저가 끝난다.
+		GC.Collect();
+		GC.WaitForPendingFinalizers();
+		bool createdNew;
+		new Mutex(false, "FenbeRel", out createdNew).Close();
+		Assert.IsFalse(createdNew, "뮤텍스가 없어져 두 번째 매니저가 실행됨");
 	}
 
 	[Test]
