@@ -443,9 +443,7 @@ namespace FenbeRel
 			{
 				case WM_COPYDATA :
 					Trace.WriteLine("WM_COPYDATA recieved.");
-					COPYDATASTRUCT recvStruct = new COPYDATASTRUCT();
-					Type recvType = recvStruct.GetType();
-					recvStruct = (COPYDATASTRUCT)m.GetLParam(recvType);
+					COPYDATASTRUCT recvStruct = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
 					Trace.WriteLine(recvStruct.lpData, "WM_COPYDATA");
 					if(m.WParam.ToInt32() == 1001)
 					{
@@ -775,11 +773,10 @@ namespace FenbeRel
 			// 파일명과 다운로드 url만 넘어 오면
 			if(fileInfo.Length == 2)
 			{
-				string fileName = fileInfo.GetValue(0).ToString();
-				string url = fileInfo.GetValue(1).ToString();
+				string fileName = fileInfo[0];
+				string url = fileInfo[1];
 
 				// 다운로드 목록에 다운로드 파일 추가
-				DataGridViewRow row = new DataGridViewRow();
 				this.gvDownloadList.Rows.Add(new object[]{fileName, "대기", url});
 				this.Show();
 				return 1;
@@ -788,9 +785,9 @@ namespace FenbeRel
 			// 파일명, 확장자, 다운로드 url이 넘어 오면
 			if(fileInfo.Length == 3)
 			{
-				string title = fileInfo.GetValue(0).ToString();
-				string extension = fileInfo.GetValue(1).ToString();
-				string url = fileInfo.GetValue(2).ToString();
+				string title = fileInfo[0];
+				string extension = fileInfo[1];
+				string url = fileInfo[2];
 
 				SaveFileDialog save = new SaveFileDialog();
 
@@ -806,7 +803,6 @@ namespace FenbeRel
 				if(save.ShowDialog() == DialogResult.OK)
 				{
 					// 다운로드 목록에 다운로드 파일 추가
-					DataGridViewRow row = new DataGridViewRow();
 					this.gvDownloadList.Rows.Add(new object[]{save.FileName, "대기", url});
 					this.Show();
 				}
