@@ -714,7 +714,7 @@ namespace FenbeRel
 			}
 		}
 
-		// 데이타 변화(1)
+		// 데이타 변화
 		private void tmrDataChange_Tick(object sender, System.EventArgs e)
 		{
 			try
@@ -731,7 +731,7 @@ namespace FenbeRel
 					_fileUrl = "";
 					_progress = 0;
 
-					// 다운로드 정보 표시 프리팹 초기화
+					// 다운로드 정보 표시 영역 초기화
 					_downloading = false;
 					ResetInfoArea();
 
@@ -850,7 +850,7 @@ namespace FenbeRel
 				}
 			}
 			
-			// 각종 프리팹 컨트롤에 정보 표시 
+			// 각종 컨트롤에 정보 표시 
 			lblDownloadingFile.Text = _fileName;
 			lblPercent.Text = _progress.ToString() + "%";
 			pbDownloadPercent.Value = _progress;
